@@ -1,0 +1,182 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Ionic.Zip;
+
+namespace MajestyMDE.Helper
+{
+    public static class Logmanager
+    {
+        #region Methods (4) 
+
+        // Public Methods (3) 
+
+        public static void LogAccess(string xLogText)
+        {
+            string currrentDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            string logFileName = currrentDirectory + "\\MajestyMDEAccess.txt";
+            string version;
+
+            #region File raus packen wenn log-txt File schon vorhanden ist und am Vortag erstellt wurde
+            if (File.Exists(logFileName))
+            {
+                if (File.GetCreationTime(logFileName).Date != DateTime.Now.Date)
+                {
+                    string txtFilename = currrentDirectory + "\\MajestyMDEAccess" + File.GetCreationTime(logFileName).Date.ToShortDateString() + ".txt";
+                    string zipFileName = currrentDirectory + "\\MajestyMDEAccess" + File.GetCreationTime(logFileName).Date.ToShortDateString() + ".zip";
+
+                    File.Move(logFileName, txtFilename);
+
+                    using (ZipFile zip = new ZipFile(zipFileName))
+                    {
+                        zip.AddFile(txtFilename);
+                        zip.Save();
+                    }
+                    File.Delete(txtFilename);
+                    Logmanager.RemoveOldLogfiles(currrentDirectory, "MajestyMDEAccess", ".ZIP");
+                }
+            }
+            #endregion File raus packen wenn log-txt File schon vorhanden ist und am Vortag erstellt wurde
+
+            try
+            {
+                version = typeof(string).Assembly.GetName().Version.ToString();
+            }
+            catch (Exception)
+            {
+                version = string.Empty;
+            }
+
+            if (!File.Exists(logFileName))
+            {
+                File.Create(logFileName).Close();
+                StreamWriter vWriter = new StreamWriter(logFileName, true);
+                vWriter.WriteLine(" {0} (V: {1}): {2}", DateTime.Now, version, xLogText);
+                vWriter.Close();
+                File.SetCreationTime(logFileName, DateTime.Now);
+            }
+            else
+            {
+                StreamWriter vWriter = new StreamWriter(logFileName, true);
+                vWriter.WriteLine(" {0} (V: {1}): {2}", DateTime.Now, version, xLogText);
+                vWriter.Close();
+            }
+        }
+
+        public static void LogArbgangZustand(string xLogText)
+        {
+            string currrentDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            string logFileName = currrentDirectory + "\\MajestyMDEArbgangZustand.txt";
+            string version;
+
+            #region File raus packen wenn log-txt File schon vorhanden ist und am Vortag erstellt wurde
+            if (File.Exists(logFileName))
+            {
+                if (File.GetCreationTime(logFileName).Date != DateTime.Now.Date)
+                {
+                    string txtFilename = currrentDirectory + "\\MajestyMDEArbgangZustand" + File.GetCreationTime(logFileName).Date.ToShortDateString() + ".txt";
+                    string zipFileName = currrentDirectory + "\\MajestyMDEArbgangZustand" + File.GetCreationTime(logFileName).Date.ToShortDateString() + ".zip";
+
+                    File.Move(logFileName, txtFilename);
+
+                    using (ZipFile zip = new ZipFile(zipFileName))
+                    {
+                        zip.AddFile(txtFilename);
+                        zip.Save();
+                    }
+                    File.Delete(txtFilename);
+                    Logmanager.RemoveOldLogfiles(currrentDirectory, "MajestyMDEArbgangZustand", ".ZIP");
+                }
+            }
+            #endregion File raus packen wenn log-txt File schon vorhanden ist und am Vortag erstellt wurde
+
+            try
+            {
+                version = typeof(string).Assembly.GetName().Version.ToString();
+            }
+            catch (Exception)
+            {
+                version = string.Empty;
+            }
+
+            if (!File.Exists(logFileName))
+            {
+                File.Create(logFileName).Close();
+                StreamWriter vWriter = new StreamWriter(logFileName, true);
+                vWriter.WriteLine(" {0} (V: {1}): {2}", DateTime.Now, version, xLogText);
+                vWriter.Close();
+                File.SetCreationTime(logFileName, DateTime.Now);
+            }
+            else
+            {
+                StreamWriter vWriter = new StreamWriter(logFileName, true);
+                vWriter.WriteLine(" {0} (V: {1}): {2}", DateTime.Now, version, xLogText);
+                vWriter.Close();
+            }
+        }
+
+        public static void LogError(string xLogText)
+        {
+
+            string version;
+            try
+            {
+                version = typeof(string).Assembly.GetName().Version.ToString();
+            }
+            catch (Exception)
+            {
+                version = string.Empty;
+            }
+
+            string currrentDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            string logFileName = currrentDirectory + "\\MajestyMDEError.txt";
+
+            #region File umbenennen wenn log-txt File schon vorhanden ist und am Vortag erstellt wurde
+            if (File.Exists(logFileName))
+            {
+                if (File.GetCreationTime(logFileName).Date != DateTime.Now.Date)
+                {
+                    File.Move(logFileName, currrentDirectory + "\\MajestyMDEError" + File.GetCreationTime(logFileName).Date.ToShortDateString() + ".txt");
+                    Logmanager.RemoveOldLogfiles(currrentDirectory, "MajestyMDEError", ".TXT");
+                }
+            }
+            #endregion File umbenennen wenn log-txt File schon vorhanden ist und am Vortag erstellt wurde
+
+            if (!File.Exists(logFileName))
+            {
+                File.Create(logFileName).Close();
+                StreamWriter vWriter = new StreamWriter(logFileName, true);
+                vWriter.WriteLine(" {0} (V: {1}): {2}", DateTime.Now, version, xLogText);
+                vWriter.Close();
+                File.SetCreationTime(logFileName, DateTime.Now);
+            }
+            else
+            {
+
+                StreamWriter vWriter = new StreamWriter(logFileName, true);
+                vWriter.WriteLine(" {0} (V: {1}): {2}", DateTime.Now, version, xLogText);
+                vWriter.Close();
+            }
+        }
+
+        // Private Methods (1) 
+
+        private static void RemoveOldLogfiles(string xDirectoryname, string xFilename, string xFileExtension)
+        {
+            foreach (var filename in Directory.GetFiles(xDirectoryname))
+            {
+                FileInfo currentFile = new FileInfo(filename);
+                if (currentFile.Name.ToUpper().Contains(xFilename.ToUpper()) && currentFile.Extension.ToUpper() == xFileExtension)
+                {
+                    if (currentFile.LastAccessTime < DateTime.Now.AddMonths(-1))
+                    {
+                        currentFile.Delete();
+                    }
+                }
+            }
+        }
+
+        #endregion Methods 
+    }
+}
