@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using MajestyMDE.BusinessObjects;
+using MajestyMDE.Classes;
 using MajestyMDE.Connection.DotNet;
 using MajestyMDE.Connection.Mde;
 using MajestyMDE.Helper;

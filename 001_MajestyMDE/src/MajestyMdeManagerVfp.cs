@@ -129,14 +129,13 @@ namespace MajestyMDE
 
 			foreach (DataRow auftrag in fertigungAuftragTable.Rows)
 			{
-				// Stueckzeit is always 0 here, so the unit-time update further down never fires.
-				// GetIstStueckzeitFromMde is not called.
+				// The machine's seconds per piece, turned into minutes rounded to two places.
 				var fertigungAuftragItem = new MdeFertigungAuftragItem
 				{
 					Betaufnr = auftrag["aufnr"].ToString(),
 					Arbposnr = auftrag["arbgangnr"].ToString(),
 					Gutmenge = double.Parse(auftrag["sum_gesamtist"].ToString()),
-					Stueckzeit = 0,
+					Stueckzeit = Math.Round(GetIstStueckzeitFromMde(auftrag["aufnr"].ToString(), auftrag["arbgangnr"].ToString()) / 60, 2),
 					Ruestzeit = double.Parse(auftrag["sum_stillstandszeit_2"].ToString())
 				};
 				double tempValue;

@@ -72,11 +72,11 @@ namespace MajestyMDEService
         }
 
         /// <summary>
-        /// Nothing stops the worker thread; the loop runs until the process ends.
+        /// Ends the worker thread, and with it the sync loop.
         /// </summary>
         protected override void OnStop()
         {
-
+            _serviceWorker.Abort();
         }
 
 
