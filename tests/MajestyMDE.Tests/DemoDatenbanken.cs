@@ -60,22 +60,18 @@ namespace MajestyMDE.Tests
 
         public void Ausfuehren(string xDatenbank, string xSql, params object[] xWerte)
         {
-            using (var connection = new SqliteConnection("Data Source=" + Path.Combine(Ordner, xDatenbank + ".db")))
-            {
-                connection.Open();
-                using (var command = connection.CreateCommand())
-                {
-                    command.CommandText = xSql;
-                    for (int i = 0; i < xWerte.Length; i++)
-                        command.Parameters.Add(new SqliteParameter("@p" + i, xWerte[i]));
-                    command.ExecuteNonQuery();
-                }
-            }
+            Befehl(xDatenbank, xSql, xWerte, command => command.ExecuteNonQuery());
         }
 
         public DataRow Zeile(string xDatenbank, string xSql, params object[] xWerte)
         {
             var table = new DataTable();
+            Befehl(xDatenbank, xSql, xWerte, command => table.Load(command.ExecuteReader()));
+            return table.Rows[0];
+        }
+
+        private void Befehl(string xDatenbank, string xSql, object[] xWerte, Action<SqliteCommand> xAusfuehren)
+        {
             using (var connection = new SqliteConnection("Data Source=" + Path.Combine(Ordner, xDatenbank + ".db")))
             {
                 connection.Open();
@@ -84,10 +80,9 @@ namespace MajestyMDE.Tests
                     command.CommandText = xSql;
                     for (int i = 0; i < xWerte.Length; i++)
                         command.Parameters.Add(new SqliteParameter("@p" + i, xWerte[i]));
-                    table.Load(command.ExecuteReader());
+                    xAusfuehren(command);
                 }
             }
-            return table.Rows[0];
         }
 
         public void Dispose()
