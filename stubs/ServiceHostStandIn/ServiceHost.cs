@@ -73,9 +73,9 @@ namespace ServiceHostStandIn
             foreach (Type type in xService.GetTypes().Where(t => typeof(ApplicationSettingsBase).IsAssignableFrom(t)))
             {
                 var section = ConfigurationManager.GetSection("userSettings/" + type.FullName) as ClientSettingsSection;
-                var settings = (ApplicationSettingsBase)type.GetProperty("Default").GetValue(null, null);
                 if (section == null)
                     continue;
+                var settings = (ApplicationSettingsBase)type.GetProperty("Default").GetValue(null, null);
                 foreach (SettingElement element in section.Settings)
                 {
                     TypeConverter converter = TypeDescriptor.GetConverter(settings.Properties[element.Name].PropertyType);

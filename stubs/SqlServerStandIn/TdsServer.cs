@@ -97,7 +97,8 @@ namespace SqlServerStandIn
                                 db = Login(message, reply);
                                 break;
                             case 0x01:
-                                Execute(db, Encoding.Unicode.GetString(message, SkipHeaders(message), message.Length - SkipHeaders(message)), null, false, reply);
+                                int headers = SkipHeaders(message);
+                                Execute(db, Encoding.Unicode.GetString(message, headers, message.Length - headers), null, false, reply);
                                 break;
                             case 0x03:
                                 var parameters = new List<KeyValuePair<string, object>>();
