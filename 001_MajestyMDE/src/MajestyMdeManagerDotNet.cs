@@ -82,10 +82,9 @@ namespace MajestyMDE
                 {
                     MdeFertigungAuftragItem mdeFertigungAuftragItem;
                     Guid arbeitsplanbaId;
-                    // The key is the order number followed directly by the position, with no
-                    // separator. For example, "12" + "34" and "123" + "4" both give "1234", so two
-                    // operations can collide.
-                    if (mdeFertigungAuftragDic.TryGetValue(string.Format("{0}{1}", offenerArbeitsgang["BETAUFNR"], offenerArbeitsgang["POSITIONSNUMMER"]), out mdeFertigungAuftragItem) && Guid.TryParse(offenerArbeitsgang["ID"].ToString(), out arbeitsplanbaId))
+                    // The key is the order number, "-" and the position, as in the order
+                    // dictionary.
+                    if (mdeFertigungAuftragDic.TryGetValue(string.Format("{0}-{1}", offenerArbeitsgang["BETAUFNR"], offenerArbeitsgang["POSITIONSNUMMER"]), out mdeFertigungAuftragItem) && Guid.TryParse(offenerArbeitsgang["ID"].ToString(), out arbeitsplanbaId))
                     {
                         Guid bdeAktuelleId;
                         if (!Guid.TryParse(offenerArbeitsgang["BDE_AKTUELLEID"].ToString(), out bdeAktuelleId))
@@ -147,8 +146,9 @@ namespace MajestyMDE
                         if (bdeAktuelleId != Guid.Empty && (neuerBdeZustand > -1 && neuerBdeZustand != bdeAktuellerZustand))
                         {
                             // Records with state 20 are never overwritten, so a delivered record
-                            // keeps its state even if the machine data reports something else.
-                            var bdeUpdateCmd = new SqlCommand("UPDATE tab_Betriebsdatenerfassung SET ZUSTAND=@zustand, DATUMEDIT=@datumedit, USEREDIT=@useredit WHERE ID=@bdeid AND zustand != 20");
+                            // keeps its state even if the machine data reports something else. A
+                            // record without a state, such as one made above, gets one.
+                            var bdeUpdateCmd = new SqlCommand("UPDATE tab_Betriebsdatenerfassung SET ZUSTAND=@zustand, DATUMEDIT=@datumedit, USEREDIT=@useredit WHERE ID=@bdeid AND (zustand IS NULL OR zustand != 20)");
                             bdeUpdateCmd.Parameters.AddWithValue("@zustand", neuerBdeZustand);
                             bdeUpdateCmd.Parameters.AddWithValue("@bdeid", bdeAktuelleId);
                             bdeUpdateCmd.Parameters.AddWithValue("@datumedit", DateTime.Now);
@@ -162,10 +162,9 @@ namespace MajestyMDE
                             if (arbeitsgangZustaende.TryGetValue(neuerBdeZustand, out x))
                                 arbeitsgangZustand = x;
 
-                            // The subquery protects operations whose state row has ZUSTAND 20. If
-                            // IDBDEZUSTAND is NULL, the != comparison is not true, so the row is
-                            // not updated.
-                            var arbeitsplanbaUpdateCmd = new SqlCommand("UPDATE tab_ArbeitsplanBA SET DATUMEDIT=@datumedit,IDBDEZustand=@idbdezustand WHERE ID=@arbeitsplanbdid AND IDBDEZUSTAND != (SELECT ID FROM tab_Arbeitsgang_Zustand WHERE zustand = 20)");
+                            // The subquery protects operations whose state row has ZUSTAND 20. An
+                            // operation without a state (IDBDEZUSTAND NULL) is updated too.
+                            var arbeitsplanbaUpdateCmd = new SqlCommand("UPDATE tab_ArbeitsplanBA SET DATUMEDIT=@datumedit,IDBDEZustand=@idbdezustand WHERE ID=@arbeitsplanbdid AND (IDBDEZUSTAND IS NULL OR IDBDEZUSTAND NOT IN (SELECT ID FROM tab_Arbeitsgang_Zustand WHERE zustand = 20))");
                             arbeitsplanbaUpdateCmd.Parameters.AddWithValue("@datumedit", DateTime.Now);
                             arbeitsplanbaUpdateCmd.Parameters.AddWithValue("@arbeitsplanbdid", arbeitsplanbaId);
                             arbeitsplanbaUpdateCmd.Parameters.AddWithValue("@idbdezustand", arbeitsgangZustand);
@@ -236,8 +235,9 @@ namespace MajestyMDE
 
         /// <summary>
         /// Returns actual seconds per piece, keyed like the order dictionary. Without
-        /// IstStueckzeitAusFertigungAuftrag, only the newest shift record (the highest Satz Nr) is
-        /// used. With it, the last row read per key wins. Values that cannot be parsed count as 0.
+        /// IstStueckzeitAusFertigungAuftrag, the newest shift record (the highest Satz Nr) of each
+        /// order and step is used. With it, the last row read per key wins. Values that cannot be
+        /// parsed count as 0.
         /// </summary>
         private Dictionary<string, double> GetIstStueckzeitenFromMde()
         {
@@ -245,7 +245,7 @@ namespace MajestyMDE
             string query;
             if (!IstStueckzeitAusFertigungAuftrag)
             {
-                query = "SELECT [Auftr Nr], [Arbg Nr], [Ist sec/St] as 'ist_sec_st' FROM [Fertigung Schicht] WHERE [Satz Nr]=(SELECT MAX([Satz Nr]) FROM [Fertigung Schicht])";
+                query = "SELECT [Auftr Nr], [Arbg Nr], [Ist sec/St] as 'ist_sec_st' FROM [Fertigung Schicht] WHERE [Satz Nr] IN (SELECT MAX([Satz Nr]) FROM [Fertigung Schicht] GROUP BY [Auftr Nr], [Arbg Nr])";
 
             }
             else
@@ -256,7 +256,7 @@ namespace MajestyMDE
             {
                 foreach (DataRow foundRow in stuekzeitenFertigungSchichtDataTable.Rows)
                 {
-                    var compositeKey = string.Format("{0}{1}", foundRow["Auftr Nr"], foundRow["Arbg Nr"]);
+                    var compositeKey = string.Format("{0}-{1}", foundRow["Auftr Nr"], foundRow["Arbg Nr"]);
 
 
                     double stueckzeit;
@@ -317,9 +317,9 @@ namespace MajestyMDE
                     var finishedArbeitsgang = !string.IsNullOrEmpty(mdeFertigungAuftragRow["erledigt"].ToString()) && mdeFertigungAuftragRow["erledigt"].ToString() == "True";
                     var countMaschinenBelegung = _mdeDataManager.GetMdeDatatableByQuery(string.Format("SELECT [Auftr Nr], [Arbg Nr] FROM [Maschinenbelegung] WHERE [Auftr Nr] = '{0}' AND [Arbg Nr] = '{1}'", EscapeSqlLiteral(offenerArbeitsgang["BETAUFNR"]), EscapeSqlLiteral(offenerArbeitsgang["POSITIONSNUMMER"]))).Rows.Count;
 
-                    // int.Parse throws on a null or non-numeric stop number, and that aborts the
-                    // whole synchronisation run, not just this operation.
-                    var stillstandNummer = int.Parse(mdeFertigungAuftragRow["StillstandNr"].ToString());
+                    // A row without a numeric stop number derives no state.
+                    int stillstandNummer;
+                    if (!int.TryParse(mdeFertigungAuftragRow["StillstandNr"].ToString(), out stillstandNummer)) continue;
 
                     // Later checks can overwrite earlier ones. If both match, finished
                     // (AbgelieferteMenge) wins over production, and production wins over setup.
@@ -397,9 +397,9 @@ namespace MajestyMDE
         }
 
         /// <summary>
-        /// Builds one item per order and operation from the summed machine data. Gutmenge and
-        /// Ruestzeit are parsed with double.Parse, so a NULL sum throws. A scrap sum that cannot be
-        /// parsed keeps the item's default value.
+        /// Builds one item per order and operation from the summed machine data. A NULL Gutmenge or
+        /// Ruestzeit sum counts as 0. A scrap sum that cannot be parsed keeps the item's default
+        /// value.
         /// </summary>
         private Dictionary<string, MdeFertigungAuftragItem> MdeFertigungAuftrag()
         {
@@ -411,7 +411,7 @@ namespace MajestyMDE
                 foreach (DataRow mdeFertigungAuftragRow in mdeFertigungAuftragDataTable.Rows)
                 {
                     double stueckzeit;
-                    if (!istStueckzeitDic.TryGetValue(string.Format("{0}{1}", mdeFertigungAuftragRow["aufnr"], mdeFertigungAuftragRow["arbgangnr"]), out stueckzeit))
+                    if (!istStueckzeitDic.TryGetValue(string.Format("{0}-{1}", mdeFertigungAuftragRow["aufnr"], mdeFertigungAuftragRow["arbgangnr"]), out stueckzeit))
                     {
                         stueckzeit = 0;
                     }
@@ -424,9 +424,9 @@ namespace MajestyMDE
                     {
                         Betaufnr = mdeFertigungAuftragRow["aufnr"].ToString(),
                         Arbposnr = mdeFertigungAuftragRow["arbgangnr"].ToString(),
-                        Gutmenge = double.Parse(mdeFertigungAuftragRow["sum_gesamtist"].ToString()),
+                        Gutmenge = mdeFertigungAuftragRow["sum_gesamtist"] is DBNull ? 0 : double.Parse(mdeFertigungAuftragRow["sum_gesamtist"].ToString()),
                         Stueckzeit = stueckzeit,
-                        Ruestzeit = double.Parse(mdeFertigungAuftragRow["sum_stillstandszeit_2"].ToString())
+                        Ruestzeit = mdeFertigungAuftragRow["sum_stillstandszeit_2"] is DBNull ? 0 : double.Parse(mdeFertigungAuftragRow["sum_stillstandszeit_2"].ToString())
                     };
 
                     double ausschussmenge;
@@ -434,12 +434,12 @@ namespace MajestyMDE
                     {
                         mdeFertigungAuftragItem.Ausschuss = ausschussmenge;
                     }
-                    if (result.ContainsKey(mdeFertigungAuftragItem.Betaufnr + mdeFertigungAuftragItem.Arbposnr))
+                    if (result.ContainsKey(mdeFertigungAuftragItem.Betaufnr + "-" + mdeFertigungAuftragItem.Arbposnr))
                     {
-                        result.Remove(mdeFertigungAuftragItem.Betaufnr + mdeFertigungAuftragItem.Arbposnr);   //Replaces item, if key exists. (which should not be happened because of using Group By command)
+                        result.Remove(mdeFertigungAuftragItem.Betaufnr + "-" + mdeFertigungAuftragItem.Arbposnr);   //Replaces item, if key exists. (which should not be happened because of using Group By command)
                         Logmanager.LogError("mdeFertigungAuftragDic key exists, but removed: " + mdeFertigungAuftragItem.Betaufnr + "-" + mdeFertigungAuftragItem.Arbposnr);
                     }
-                    result.Add(mdeFertigungAuftragItem.Betaufnr + mdeFertigungAuftragItem.Arbposnr, mdeFertigungAuftragItem);
+                    result.Add(mdeFertigungAuftragItem.Betaufnr + "-" + mdeFertigungAuftragItem.Arbposnr, mdeFertigungAuftragItem);
                 }
 
                 mdeFertigungAuftragDataTable.Clear();

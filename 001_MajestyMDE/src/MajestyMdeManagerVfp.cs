@@ -122,7 +122,7 @@ namespace MajestyMDE
 			Logmanager.LogAccess("MDEAbgleich 2.3");
 
 			// Totals per order and step across all [Fertigung Auftrag] rows. A NULL good-quantity
-			// or setup-time sum makes the Parse below throw and ends the run.
+			// or setup-time sum counts as 0.
 			DataTable fertigungAuftragTable = _mdeDataManager.GetMdeDatatableByQuery("SELECT [Auftr Nr] as 'aufnr',[Arbg Nr] as 'arbgangnr', SUM([St Gesamt Ist]) as 'sum_gesamtist', SUM([Ausschuß Gesamt]) as 'sum_gesamtausschuss', SUM([laufzeit gesamt ist]) as 'sum_laufzeit_gesamt_ist', SUM([stillstandszeit 2]) as 'sum_stillstandszeit_2' FROM [Fertigung Auftrag] GROUP BY [Auftr Nr], [Arbg Nr]");
 
 			Dictionary<string, MdeFertigungAuftragItem> gutmengenDictionary = new Dictionary<string, MdeFertigungAuftragItem>();
@@ -134,9 +134,9 @@ namespace MajestyMDE
 				{
 					Betaufnr = auftrag["aufnr"].ToString(),
 					Arbposnr = auftrag["arbgangnr"].ToString(),
-					Gutmenge = double.Parse(auftrag["sum_gesamtist"].ToString()),
+					Gutmenge = auftrag["sum_gesamtist"] is DBNull ? 0 : double.Parse(auftrag["sum_gesamtist"].ToString()),
 					Stueckzeit = Math.Round(GetIstStueckzeitFromMde(auftrag["aufnr"].ToString(), auftrag["arbgangnr"].ToString()) / 60, 2),
-					Ruestzeit = double.Parse(auftrag["sum_stillstandszeit_2"].ToString())
+					Ruestzeit = auftrag["sum_stillstandszeit_2"] is DBNull ? 0 : double.Parse(auftrag["sum_stillstandszeit_2"].ToString())
 				};
 				double tempValue;
 				// TryParse is used because scrap may be NULL; the Ausschuss value then keeps its
@@ -145,9 +145,9 @@ namespace MajestyMDE
 				{
 					fertigungAuftragItem.Ausschuss = tempValue;
 				}
-				// The key is order + step with no separator, and must match the lookup key built
-				// below the same way.
-				gutmengenDictionary.Add(fertigungAuftragItem.Betaufnr + fertigungAuftragItem.Arbposnr, fertigungAuftragItem);
+				// The key is order + "-" + step, and must match the lookup key built below the same
+				// way.
+				gutmengenDictionary.Add(fertigungAuftragItem.Betaufnr + "-" + fertigungAuftragItem.Arbposnr, fertigungAuftragItem);
 			}
 
 			#endregion Datenuebermittlung
@@ -157,7 +157,7 @@ namespace MajestyMDE
 			Logmanager.LogAccess("MDEAbgleich 2.4");
 			foreach (
 						DataRow offeneArbeitsgaenge in
-							_vfpManager.GetMajestyVfpDatatableByQuery("SELECT betapla.betaufnr, betapla.posnr, betapla.gutmenge, betapla.ausschuss, betapla.korrmenge, betapla.ist_ruest, betapla.ist_stueck, betapla.zustand FROM BETAPLA INNER JOIN BETAUF ON BETAUF.betaufnr = BETAPLA.betaufnr WHERE BETAUF.status < 90 AND BETAPLA.mde AND !BETAPLA.zustandfix")
+							_vfpManager.GetMajestyVfpDatatableByQuery("SELECT betapla.betaufnr, betapla.posnr, betapla.gutmenge, betapla.mde_menge, betapla.ausschuss, betapla.korrmenge, betapla.ist_ruest, betapla.ist_stueck, betapla.zustand FROM BETAPLA INNER JOIN BETAUF ON BETAUF.betaufnr = BETAPLA.betaufnr WHERE BETAUF.status < 90 AND BETAPLA.mde AND !BETAPLA.zustandfix")
 								.Rows)
 			{
 				// Scrap already booked in VFP. It is deducted from the machine good quantity only
@@ -176,7 +176,7 @@ namespace MajestyMDE
 
 				MdeFertigungAuftragItem mdeFertigungAuftragItem;
 				// Steps without machine totals get no quantity, time or state update at all.
-				if (gutmengenDictionary.TryGetValue(offeneArbeitsgaenge["betaufnr"] + "" + offeneArbeitsgaenge["posnr"], out mdeFertigungAuftragItem))
+				if (gutmengenDictionary.TryGetValue(offeneArbeitsgaenge["betaufnr"] + "-" + offeneArbeitsgaenge["posnr"], out mdeFertigungAuftragItem))
 				{
 					double gutmenge = mdeFertigungAuftragItem.Gutmenge;
 					if (!AusschussUpdate)
@@ -229,20 +229,20 @@ namespace MajestyMDE
 						if (gutmenge != double.Parse(offeneArbeitsgaenge["gutmenge"].ToString()))
 						{
 							int anzahlUpdate = _vfpManager.ExecuteNonQueryMajestyVfp(
-								$"UPDATE BETAPLA SET gutmenge = {gutmenge}, {timestampname} = '{GetCurrentTimestamp()}' WHERE STR(BETAPLA.betaufnr,8,0)+STR(BETAPLA.posnr,4,0) = STR({offeneArbeitsgaenge["betaufnr"]},8,0)+STR({offeneArbeitsgaenge["posnr"]},4,0)");
+								$"UPDATE BETAPLA SET gutmenge = {gutmenge.ToString().Replace(',', '.')}, {timestampname} = '{GetCurrentTimestamp()}' WHERE STR(BETAPLA.betaufnr,8,0)+STR(BETAPLA.posnr,4,0) = STR({offeneArbeitsgaenge["betaufnr"]},8,0)+STR({offeneArbeitsgaenge["posnr"]},4,0)");
 							Logmanager.LogAccess(
 								$"Gutmengenaktualisierung von {anzahlUpdate} BETAPLA-Saetze(n)");
 						}
 					}
 
-					// Both flags compare against the gutmenge column, even though this branch
-					// writes mde_menge. With both on, the same value goes to both columns.
+					// Each flag compares against the column it writes. With both on, the same value
+					// goes to both columns.
 					if (Menge2MdeMenge)
 					{
-						if (gutmenge != double.Parse(offeneArbeitsgaenge["gutmenge"].ToString()))
+						if (gutmenge != double.Parse(offeneArbeitsgaenge["mde_menge"].ToString()))
 						{
 							int anzahlUpdate = _vfpManager.ExecuteNonQueryMajestyVfp(
-								$"UPDATE BETAPLA SET mde_menge = {gutmenge}, {timestampname} = '{GetCurrentTimestamp()}' WHERE STR(BETAPLA.betaufnr,8,0)+STR(BETAPLA.posnr,4,0) = STR({offeneArbeitsgaenge["betaufnr"]},8,0)+STR({offeneArbeitsgaenge["posnr"]},4,0)");
+								$"UPDATE BETAPLA SET mde_menge = {gutmenge.ToString().Replace(',', '.')}, {timestampname} = '{GetCurrentTimestamp()}' WHERE STR(BETAPLA.betaufnr,8,0)+STR(BETAPLA.posnr,4,0) = STR({offeneArbeitsgaenge["betaufnr"]},8,0)+STR({offeneArbeitsgaenge["posnr"]},4,0)");
 							Logmanager.LogAccess(
 								$"Gutmengenaktualisierung von {anzahlUpdate} BETAPLA-Saetze(n)");
 						}
@@ -260,7 +260,7 @@ namespace MajestyMDE
 						if (mdeAusschuss != double.Parse(offeneArbeitsgaenge["ausschuss"].ToString()))
 						{
 							int anzahlUpdate = _vfpManager.ExecuteNonQueryMajestyVfp(
-								$"UPDATE BETAPLA SET ausschuss = {mdeAusschuss}, {timestampname} = '{GetCurrentTimestamp()}' WHERE STR(BETAPLA.betaufnr,8,0)+STR(BETAPLA.posnr,4,0) = STR({offeneArbeitsgaenge["betaufnr"]},8,0)+STR({offeneArbeitsgaenge["posnr"]},4,0)");
+								$"UPDATE BETAPLA SET ausschuss = {mdeAusschuss.ToString().Replace(',', '.')}, {timestampname} = '{GetCurrentTimestamp()}' WHERE STR(BETAPLA.betaufnr,8,0)+STR(BETAPLA.posnr,4,0) = STR({offeneArbeitsgaenge["betaufnr"]},8,0)+STR({offeneArbeitsgaenge["posnr"]},4,0)");
 							Logmanager.LogAccess(
 								$"Ausschussmengenaktualisierung von {anzahlUpdate} BETAPLA-Saetze(n)");
 						}
@@ -373,7 +373,8 @@ namespace MajestyMDE
 		}
 
 		/// <summary>
-		/// When a query returns several rows the last one wins; with no row the result is 0.
+		/// When a query returns several rows the last one wins; with no row, or a value that cannot
+		/// be parsed, the result is 0.
 		/// </summary>
 		private double GetIstStueckzeitFromMde(string xAufnr, string xArbgangnr)
 		{
@@ -386,7 +387,7 @@ namespace MajestyMDE
 							"SELECT [Ist sec/St] as 'ist_sec_st' FROM [Fertigung Schicht] WHERE [Satz Nr]=(SELECT MAX([Satz Nr]) FROM [Fertigung Schicht] WHERE [Fertigung Schicht].[Auftr Nr] = @p0 AND [Fertigung Schicht].[Arbg Nr] = @p1)",
 							xAufnr, xArbgangnr).Rows)
 				{
-					ret = double.Parse(r["ist_sec_st"].ToString());
+					double.TryParse(r["ist_sec_st"].ToString(), out ret);
 				}
 			}
 			else
@@ -397,7 +398,7 @@ namespace MajestyMDE
 							"SELECT [Ist sec/St] as 'ist_sec_st' FROM [Fertigung Auftrag] WHERE [Fertigung Auftrag].[Auftr Nr] = @p0 AND [Fertigung Auftrag].[Arbg Nr] = @p1",
 							xAufnr, xArbgangnr).Rows)
 				{
-					ret = double.Parse(r["ist_sec_st"].ToString());
+					double.TryParse(r["ist_sec_st"].ToString(), out ret);
 				}
 			}
 			return ret;
@@ -453,8 +454,10 @@ namespace MajestyMDE
 				// Counted once per machine record, because the query sits inside the loop.
 				int maschinenbelegungcount = _mdeDataManager.GetMdeDatatableByQuery("SELECT [Auftr Nr], [Arbg Nr] FROM [Maschinenbelegung] WHERE [Auftr Nr] = @p0 AND [Arbg Nr] = @p1", offeneArbeitsgaenge["betaufnr"].ToString(), offeneArbeitsgaenge["posnr"].ToString()).Rows.Count;
 
-				// A NULL stop number makes this Parse throw.
-				int currentStillstand = int.Parse(fertAuftrag["StillstandNr"].ToString());
+				// A record without a stop number derives no state.
+				int currentStillstand;
+				if (!int.TryParse(fertAuftrag["StillstandNr"].ToString(), out currentStillstand))
+					continue;
 				if (ZustandRuestenUpdate && currentStillstand == 2 && maschinenbelegungcount > 0)
 					zustand = 3;
 				if (ZustandProduzierenUpdate && currentStillstand == 0 && maschinenbelegungcount > 0)
@@ -530,8 +533,9 @@ namespace MajestyMDE
 			{
 				string mdeKostst = xDataRow["mde_maschine"].ToString().Trim();
 
-				//nur updaten wenn kostst anders ist
-				if (r["kostst"].ToString().Trim() != mdeKostst)
+				//nur updaten wenn die Maschine der kostst anders ist
+				string aktuelleMaschine;
+				if (!xKoststList.TryGetValue(r["kostst"].ToString().Trim(), out aktuelleMaschine) || aktuelleMaschine != mdeKostst)
 				{
 					// Reverse lookup: the first cost centre whose machine identifier equals the
 					// machine booking. An empty key means no match.

@@ -110,11 +110,46 @@ namespace MajestyMDE.Tests
             Assert.Equal(5.0, mde["RUESTZEIT"]);
             Assert.Equal(1.2, mde["STUECKZEIT"]);
             Assert.Equal("Majesty-MDE-Service", mde["USERNEU"]);
+            Assert.Equal(1.5, _demo.Zeile("Mandant1", "SELECT STUECKZEIT FROM tab_Maschinendatenerfassung WHERE IDARBEITSPLANBA = @p0", Unterbrochen)[0]);
 
             var bde = _demo.Zeile("Mandant1", "SELECT ID, IDBUCHUNGSSATZ, VORGANG, IDPRODUKTIONSRESSOURCE FROM tab_Betriebsdatenerfassung WHERE IDARBEITSPLANBA = @p0", OhneBde);
             Assert.Equal(bde["ID"], bde["IDBUCHUNGSSATZ"]);
             Assert.Equal(0L, bde["VORGANG"]);
             Assert.Equal("E0000000-0000-0000-0000-000000000001", bde["IDPRODUKTIONSRESSOURCE"]);
+        }
+
+        [Fact]
+        public void OperationAndNewBdeRecordWithoutStateGetTheDerivedState()
+        {
+            _demo.Ausfuehren("Mandant1", "UPDATE tab_ArbeitsplanBA SET IDBDEZUSTAND = NULL WHERE ID = @p0", Produktion);
+
+            Abgleich();
+
+            Assert.Equal(Zustand(13), ZustandId(Produktion));
+            Assert.Equal("18", _demo.Zeile("Mandant1", "SELECT ZUSTAND FROM tab_Betriebsdatenerfassung WHERE IDARBEITSPLANBA = @p0", OhneBde)[0].ToString());
+        }
+
+        [Fact]
+        public void MachineTotalsStayWithTheirOwnOperation()
+        {
+            _demo.Ausfuehren("MDE", "INSERT INTO [Fertigung Auftrag] VALUES (8, 10012, 0, 777, 0, 0, 0, 0, 60)");
+
+            Abgleich();
+
+            Assert.Equal(500.0, _demo.Zeile("Mandant1", "SELECT BDEGutmenge FROM tab_ArbeitsplanBA WHERE ID = @p0", Produktion)[0]);
+        }
+
+        [Fact]
+        public void MachineRecordsWithoutStopNumberOrQuantityDoNotStopTheRun()
+        {
+            _demo.Ausfuehren("MDE", "UPDATE [Fertigung Auftrag] SET [Stillstand Nr] = NULL WHERE [Auftr Nr] = 1004");
+            _demo.Ausfuehren("MDE", "UPDATE [Fertigung Auftrag] SET [St Gesamt Ist] = NULL, [stillstandszeit 2] = NULL WHERE [Auftr Nr] = 1003");
+
+            Abgleich();
+
+            Assert.Equal(Zustand(13), ZustandId(Produktion));
+            Assert.Equal(500.0, _demo.Zeile("Mandant1", "SELECT BDEGutmenge FROM tab_ArbeitsplanBA WHERE ID = @p0", Produktion)[0]);
+            Assert.Equal(Zustand(0), ZustandId(OhneBde));
         }
 
         [Fact]

@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading;
 using Ionic.Zip;
 using MajestyMDE.Helper;
 using Xunit;
@@ -29,6 +31,7 @@ namespace MajestyMDE.Tests
 
                 Assert.True(MdeServiceCryptography.DsaVerify("Lizenz 4711", dsa.ToXmlString(false), signature));
                 Assert.False(MdeServiceCryptography.DsaVerify("Lizenz 4712", dsa.ToXmlString(false), signature));
+                Assert.False(MdeServiceCryptography.DsaVerify(string.Empty, dsa.ToXmlString(false), signature));
             }
         }
     }
@@ -36,7 +39,7 @@ namespace MajestyMDE.Tests
     public class LogmanagerTests : IDisposable
     {
         private static readonly string Ordner = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-        private static readonly string Gestern = DateTime.Now.Date.AddDays(-1).ToShortDateString();
+        private static readonly string Gestern = DateTime.Now.Date.AddDays(-1).ToString("dd.MM.yyyy");
 
         public LogmanagerTests()
         {
@@ -86,6 +89,26 @@ namespace MajestyMDE.Tests
                     entry.Extract(text);
                 Assert.Equal("alter Tag\n", System.Text.Encoding.UTF8.GetString(text.ToArray()));
             }
+        }
+
+        [Fact]
+        public void RolloverUnderACultureWithSlashesStaysInTheFolder()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                File.WriteAllText(Datei("MajestyMDEAccess.txt"), "alter Tag\n");
+                File.SetLastWriteTime(Datei("MajestyMDEAccess.txt"), DateTime.Now.AddDays(-1));
+
+                Logmanager.LogAccess("neuer Tag");
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            Assert.True(File.Exists(Datei("MajestyMDEAccess" + Gestern + ".zip")));
         }
 
         [Fact]

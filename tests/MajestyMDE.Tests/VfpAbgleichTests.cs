@@ -118,6 +118,31 @@ namespace MajestyMDE.Tests
         }
 
         [Fact]
+        public void MachineTotalsStayWithTheirOwnStep()
+        {
+            _demo.Ausfuehren("MDE", "INSERT INTO [Fertigung Auftrag] VALUES (8, 10012, 0, 777, 0, 0, 0, 0, 60)");
+
+            Abgleich();
+
+            Assert.Equal(480.0, Betapla(1001, 20)["gutmenge"]);
+        }
+
+        [Fact]
+        public void MachineRecordsWithoutStopNumberQuantityOrPieceTimeDoNotStopTheRun()
+        {
+            _demo.Ausfuehren("MDE", "UPDATE [Fertigung Auftrag] SET [Stillstand Nr] = NULL WHERE [Auftr Nr] = 1004");
+            _demo.Ausfuehren("MDE", "UPDATE [Fertigung Auftrag] SET [St Gesamt Ist] = NULL, [stillstandszeit 2] = NULL WHERE [Auftr Nr] = 1003");
+            _demo.Ausfuehren("MDE", "UPDATE [Fertigung Schicht] SET [Ist sec/St] = NULL WHERE [Auftr Nr] = 1002");
+
+            Abgleich();
+
+            Assert.Equal(480.0, Betapla(1001, 20)["gutmenge"]);
+            Assert.Equal(0.0, Betapla(1003, 10)["gutmenge"]);
+            Assert.Equal(0.0, Betapla(1002, 10)["ist_stueck"]);
+            Assert.Equal(3L, Betapla(1004, 10)["zustand"]);
+        }
+
+        [Fact]
         public void MachineBookingSetsTheCostCentreOrLogsAnUnknownMachine()
         {
             _demo.Ausfuehren("MDE", "UPDATE [Maschinenbelegung] SET [Masch Nr] = @p0 WHERE [Auftr Nr] = 1002", "M9");

@@ -1,7 +1,7 @@
 namespace MajestyMDE.BusinessObjects
 {
     /// <summary>
-    /// Machine totals for one order step. The key is Betaufnr + Arbposnr.
+    /// Machine totals for one order step. The key is Betaufnr + "-" + Arbposnr.
     /// </summary>
     public class MdeFertigungAuftragItem
     {

@@ -23,8 +23,8 @@ namespace MajestyMDE.Helper
             {
                 if (File.GetCreationTime(logFileName).Date != DateTime.Now.Date)
                 {
-                    string txtFilename = currrentDirectory + "\\MajestyMDEAccess" + File.GetCreationTime(logFileName).Date.ToShortDateString() + ".txt";
-                    string zipFileName = currrentDirectory + "\\MajestyMDEAccess" + File.GetCreationTime(logFileName).Date.ToShortDateString() + ".zip";
+                    string txtFilename = currrentDirectory + "\\MajestyMDEAccess" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".txt";
+                    string zipFileName = currrentDirectory + "\\MajestyMDEAccess" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".zip";
 
                     File.Move(logFileName, txtFilename);
 
@@ -41,7 +41,7 @@ namespace MajestyMDE.Helper
 
             try
             {
-                version = typeof(string).Assembly.GetName().Version.ToString();
+                version = Assembly.GetEntryAssembly().GetName().Version.ToString();
             }
             catch (Exception)
             {
@@ -75,8 +75,8 @@ namespace MajestyMDE.Helper
             {
                 if (File.GetCreationTime(logFileName).Date != DateTime.Now.Date)
                 {
-                    string txtFilename = currrentDirectory + "\\MajestyMDEArbgangZustand" + File.GetCreationTime(logFileName).Date.ToShortDateString() + ".txt";
-                    string zipFileName = currrentDirectory + "\\MajestyMDEArbgangZustand" + File.GetCreationTime(logFileName).Date.ToShortDateString() + ".zip";
+                    string txtFilename = currrentDirectory + "\\MajestyMDEArbgangZustand" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".txt";
+                    string zipFileName = currrentDirectory + "\\MajestyMDEArbgangZustand" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".zip";
 
                     File.Move(logFileName, txtFilename);
 
@@ -93,7 +93,7 @@ namespace MajestyMDE.Helper
 
             try
             {
-                version = typeof(string).Assembly.GetName().Version.ToString();
+                version = Assembly.GetEntryAssembly().GetName().Version.ToString();
             }
             catch (Exception)
             {
@@ -122,7 +122,7 @@ namespace MajestyMDE.Helper
             string version;
             try
             {
-                version = typeof(string).Assembly.GetName().Version.ToString();
+                version = Assembly.GetEntryAssembly().GetName().Version.ToString();
             }
             catch (Exception)
             {
@@ -137,7 +137,7 @@ namespace MajestyMDE.Helper
             {
                 if (File.GetCreationTime(logFileName).Date != DateTime.Now.Date)
                 {
-                    File.Move(logFileName, currrentDirectory + "\\MajestyMDEError" + File.GetCreationTime(logFileName).Date.ToShortDateString() + ".txt");
+                    File.Move(logFileName, currrentDirectory + "\\MajestyMDEError" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".txt");
                     Logmanager.RemoveOldLogfiles(currrentDirectory, "MajestyMDEError", ".TXT");
                 }
             }

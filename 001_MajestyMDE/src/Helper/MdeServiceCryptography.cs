@@ -60,7 +60,7 @@ namespace MajestyMDE.Helper
             bool _result = false;
             if (string.IsNullOrEmpty(xStringToSign))
             {
-                _result = true;
+                _result = false;
             }
             else
             {
