@@ -5,6 +5,7 @@ using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using MajestyMDE.BusinessObjects;
+using MajestyMDE.Classes;
 using MajestyMDE.Connection.Mde;
 using MajestyMDE.Connection.Vfp;
 using MajestyMDE.Helper;
@@ -87,17 +88,17 @@ namespace MajestyMDE
 
 			// One row per machine booking. An order with several bookings is processed once per
 			// booking.
-			foreach (DataRow beby in _mdeDataManager.GetMdeDatatableByQuery("SELECT [Auftr Nr], [Arbg Nr], [Masch Nr] as 'mde_maschine' FROM [Maschinenbelegung] WHERE [Auftr Nr] IS NOT NULL").Rows)
+			foreach (DataRow maschinenbelegung in _mdeDataManager.GetMdeDatatableByQuery("SELECT [Auftr Nr], [Arbg Nr], [Masch Nr] as 'mde_maschine' FROM [Maschinenbelegung] WHERE [Auftr Nr] IS NOT NULL").Rows)
 			{
 				if (MdeMaschineUpdate)
 				{
-					UpdateMaschine(beby, koststList);
+					UpdateMaschine(maschinenbelegung, koststList);
 				}
 				// The order and step numbers are converted to long first, so only digits reach the
 				// VFP string. The match compares STR(,8,0)+STR(,4,0), e.g. order 1234 step 10
 				// gives "    1234  10".
 				foreach (DataRow betaufzustand in _vfpManager.GetMajestyVfpDatatableByQuery(
-					$"SELECT betapla.betaufnr, betapla.posnr, betauf.status, betapla.zustand FROM BETAPLA INNER JOIN BETAUF ON BETAUF.betaufnr = BETAPLA.betaufnr WHERE STR(betapla.betaufnr,8,0)+STR(betapla.posnr,4,0) = STR({ToVfpNumber(beby["Auftr Nr"])},8,0)+STR({ToVfpNumber(beby["Arbg Nr"])},4,0) AND betapla.zustand = 20 AND BETAPLA.mde AND !BETAPLA.zustandfix").Rows)
+					$"SELECT betapla.betaufnr, betapla.posnr, betauf.status, betapla.zustand FROM BETAPLA INNER JOIN BETAUF ON BETAUF.betaufnr = BETAPLA.betaufnr WHERE STR(betapla.betaufnr,8,0)+STR(betapla.posnr,4,0) = STR({ToVfpNumber(maschinenbelegung["Auftr Nr"])},8,0)+STR({ToVfpNumber(maschinenbelegung["Arbg Nr"])},4,0) AND betapla.zustand = 20 AND BETAPLA.mde AND !BETAPLA.zustandfix").Rows)
 				{
 					// A finished step whose order status is above 90 has the order set back to 89.
 					// This reopens it so the open-steps query below (status < 90) picks it up.
@@ -108,14 +109,14 @@ namespace MajestyMDE
 
 					}
 					// Always true, because the query filters zustand = 20.
-					if (int.Parse(betaufzustand["zustand"].ToString()) == 20)
+					if (int.Parse(betaufzustand["zustand"].ToString()) == (int)BdeZustand.AbgelieferteMenge)
 					{
 						HoleLangfristigerZustandausMde(betaufzustand);
 					}
 				}
 			}
 
-			#endregion Maschineninformationen
+			#endregion Maschineninformation
 
 			#region Datenuebermittlung
 
@@ -138,12 +139,12 @@ namespace MajestyMDE
 					Stueckzeit = Math.Round(GetIstStueckzeitFromMde(auftrag["aufnr"].ToString(), auftrag["arbgangnr"].ToString()) / 60, 2),
 					Ruestzeit = auftrag["sum_stillstandszeit_2"] is DBNull ? 0 : double.Parse(auftrag["sum_stillstandszeit_2"].ToString())
 				};
-				double tempValue;
+				double ausschussmenge;
 				// TryParse is used because scrap may be NULL; the Ausschuss value then keeps its
 				// default of 0.
-				if (double.TryParse(auftrag["sum_gesamtausschuss"].ToString(), out tempValue))
+				if (double.TryParse(auftrag["sum_gesamtausschuss"].ToString(), out ausschussmenge))
 				{
-					fertigungAuftragItem.Ausschuss = tempValue;
+					fertigungAuftragItem.Ausschuss = ausschussmenge;
 				}
 				// The key is order + "-" + step, and must match the lookup key built below the same
 				// way.
@@ -272,14 +273,12 @@ namespace MajestyMDE
 
 					if (stueckzeit > 0)
 					{
+						if (stueckzeit != double.Parse(offeneArbeitsgaenge["ist_stueck"].ToString()))
 						{
-							if (stueckzeit != double.Parse(offeneArbeitsgaenge["ist_stueck"].ToString()))
-							{
-								int anzahlUpdate = _vfpManager.ExecuteNonQueryMajestyVfp(
-									$"UPDATE BETAPLA SET ist_stueck = {stueckzeit.ToString().Replace(',', '.')}, {timestampname} = '{GetCurrentTimestamp()}' WHERE STR(BETAPLA.betaufnr,8,0)+STR(BETAPLA.posnr,4,0) = STR({offeneArbeitsgaenge["betaufnr"]},8,0)+STR({offeneArbeitsgaenge["posnr"]},4,0)");
-								Logmanager.LogAccess(
-									$"IST-Stueckzeitaktualisierung von {anzahlUpdate} BETAPLA-Saetze(n)");
-							}
+							int anzahlUpdate = _vfpManager.ExecuteNonQueryMajestyVfp(
+								$"UPDATE BETAPLA SET ist_stueck = {stueckzeit.ToString().Replace(',', '.')}, {timestampname} = '{GetCurrentTimestamp()}' WHERE STR(BETAPLA.betaufnr,8,0)+STR(BETAPLA.posnr,4,0) = STR({offeneArbeitsgaenge["betaufnr"]},8,0)+STR({offeneArbeitsgaenge["posnr"]},4,0)");
+							Logmanager.LogAccess(
+								$"IST-Stueckzeitaktualisierung von {anzahlUpdate} BETAPLA-Saetze(n)");
 						}
 					}
 
@@ -306,7 +305,7 @@ namespace MajestyMDE
 			// Any exception above leaves IsBusy true.
 			IsBusy = false;
 
-			#endregion Update Sqlserver-Datenbank
+			#endregion Update VFP-Datenbank
 
 			fertigungAuftragTable.Clear();
 			gutmengenDictionary.Clear();
@@ -361,15 +360,11 @@ namespace MajestyMDE
 		/// </summary>
 		private static string GetCurrentTimestamp()
 		{
-			var dtDatum = DateTime.Now;
-			double OADatum = Math.Round(dtDatum.ToOADate() + 2415018.5, 0);
-			double timestamp = (double.Parse(OADatum.ToString()) * 100000);
+			double tag = Math.Round(DateTime.Now.ToOADate() + 2415018.5, 0);
 			// DateTime.Now is read a second time here, so around midnight the day part and the
 			// seconds can come from different days.
-			OADatum = Math.Round((DateTime.Now - DateTime.Today).TotalSeconds, 0);
-			OADatum = timestamp + double.Parse(OADatum.ToString());
-			string strTimestamp = OADatum.ToString();
-			return strTimestamp;
+			double sekunden = Math.Round((DateTime.Now - DateTime.Today).TotalSeconds, 0);
+			return (tag * 100000 + sekunden).ToString();
 		}
 
 		/// <summary>
@@ -459,46 +454,43 @@ namespace MajestyMDE
 				if (!int.TryParse(fertAuftrag["StillstandNr"].ToString(), out currentStillstand))
 					continue;
 				if (ZustandRuestenUpdate && currentStillstand == 2 && maschinenbelegungcount > 0)
-					zustand = 3;
+					zustand = (int)BdeZustand.Ruesten;
 				if (ZustandProduzierenUpdate && currentStillstand == 0 && maschinenbelegungcount > 0)
-					zustand = 13;
+					zustand = (int)BdeZustand.Produktion;
 				// Finished applies only when the machine is free. It overrides setup and
 				// production but not the interrupted checks, because those require zustand == -1.
 				if (ZustandFertigenBeendetUpdate && erledigt && maschinenbelegungcount == 0)
-					zustand = 20;
+					zustand = (int)BdeZustand.AbgelieferteMenge;
 				if (ZustandProdUnterbrochenGeplantUpdate && zustand == -1 && currentStillstand != 2 && currentStillstand != 1 &&
 					currentStillstand != 0 && maschinenbelegungcount > 0)
-					zustand = 15;
+					zustand = (int)BdeZustand.ProduktionUnterbrochenUngeplant;
 				if (ZustandProdUnterbrochenUngeplantUpdate && zustand == -1 && currentStillstand == 1 && maschinenbelegungcount > 0)
-					zustand = 15;
+					zustand = (int)BdeZustand.ProduktionUnterbrochenUngeplant;
+				// The live state is read again on every record, so it reflects any update made
+				// for an earlier record.
+				int mjzustand = HoleLiveZustandAusBetapla(int.Parse(offeneArbeitsgaenge["betaufnr"].ToString()),
+					int.Parse(offeneArbeitsgaenge["posnr"].ToString()));
+				// If the step is not found in BETAPLA, nothing is written.
+				if (mjzustand == -1)
+					zustand = -1;
+				// With Mjbde on, steps whose live state is 18 or higher are never changed.
+				if (Mjbde && mjzustand >= 18)
+					zustand = -1;
+				// This rule ignores its Zustand flag and overrides every earlier result. It
+				// also applies when the live state was not found (-1).
+				if (!Mjbde && !erledigt && maschinenbelegungcount == 0)
 				{
-					// The live state is read again on every record, so it reflects any update made
-					// for an earlier record.
-					int mjzustand = HoleLiveZustandAusBetapla(int.Parse(offeneArbeitsgaenge["betaufnr"].ToString()),
-						int.Parse(offeneArbeitsgaenge["posnr"].ToString()));
-					// If the step is not found in BETAPLA, nothing is written.
-					if (mjzustand == -1)
-						zustand = -1;
-					// With Mjbde on, steps whose live state is 18 or higher are never changed.
-					if (Mjbde && mjzustand >= 18)
-						zustand = -1;
-					// This rule ignores its Zustand flag and overrides every earlier result. It
-					// also applies when the live state was not found (-1).
-					if (!Mjbde && !erledigt && maschinenbelegungcount == 0)
-					{
-						zustand = 18;
-					}
-					if (zustand != -1 && zustand != mjzustand)
-					{
-						Logmanager.LogArbgangZustand(
-							$"BA: {offeneArbeitsgaenge["betaufnr"]} Pos: {offeneArbeitsgaenge["posnr"]} MJ-Zustand:{mjzustand} Neuer Zustand: {zustand}");
-						Logmanager.LogArbgangZustand($"Zustand bei BA: {offeneArbeitsgaenge["betaufnr"]} Pos: {offeneArbeitsgaenge["posnr"]} von MJ-Zustand:{mjzustand} auf neuer Zustand: {zustand} aktualisiert");
-						string timestamp = GetCurrentTimestamp();
-						int anzahlUpdate = _vfpManager.ExecuteNonQueryMajestyVfp($"UPDATE BETAPLA SET zustand = {zustand}, timestamp = '{timestamp}' WHERE STR(BETAPLA.betaufnr,8,0)+STR(BETAPLA.posnr,4,0) = STR({offeneArbeitsgaenge["betaufnr"]},8,0)+STR({offeneArbeitsgaenge["posnr"]},4,0)");
-						Logmanager.LogAccess(
-							$"Zustandsaktualisierung von {anzahlUpdate} BETAPLA-Saetze(n)");
-					}
-
+					zustand = (int)BdeZustand.Storniert;
+				}
+				if (zustand != -1 && zustand != mjzustand)
+				{
+					Logmanager.LogArbgangZustand(
+						$"BA: {offeneArbeitsgaenge["betaufnr"]} Pos: {offeneArbeitsgaenge["posnr"]} MJ-Zustand:{mjzustand} Neuer Zustand: {zustand}");
+					Logmanager.LogArbgangZustand($"Zustand bei BA: {offeneArbeitsgaenge["betaufnr"]} Pos: {offeneArbeitsgaenge["posnr"]} von MJ-Zustand:{mjzustand} auf neuer Zustand: {zustand} aktualisiert");
+					string timestamp = GetCurrentTimestamp();
+					int anzahlUpdate = _vfpManager.ExecuteNonQueryMajestyVfp($"UPDATE BETAPLA SET zustand = {zustand}, timestamp = '{timestamp}' WHERE STR(BETAPLA.betaufnr,8,0)+STR(BETAPLA.posnr,4,0) = STR({offeneArbeitsgaenge["betaufnr"]},8,0)+STR({offeneArbeitsgaenge["posnr"]},4,0)");
+					Logmanager.LogAccess(
+						$"Zustandsaktualisierung von {anzahlUpdate} BETAPLA-Saetze(n)");
 				}
 			}
 		}
@@ -531,38 +523,31 @@ namespace MajestyMDE
 						$"SELECT betapla.betaufnr, betapla.posnr, betapla.kostst FROM BETAPLA WHERE STR(betapla.betaufnr,8,0)+STR(betapla.posnr,4,0) = STR({ToVfpNumber(xDataRow["Auftr Nr"])},8,0)+STR({ToVfpNumber(xDataRow["Arbg Nr"])},4,0) AND BETAPLA.mde AND !BETAPLA.zustandfix").
 						Rows)
 			{
-				string mdeKostst = xDataRow["mde_maschine"].ToString().Trim();
+				string mdeMaschine = xDataRow["mde_maschine"].ToString().Trim();
 
 				//nur updaten wenn die Maschine der kostst anders ist
 				string aktuelleMaschine;
-				if (!xKoststList.TryGetValue(r["kostst"].ToString().Trim(), out aktuelleMaschine) || aktuelleMaschine != mdeKostst)
+				if (!xKoststList.TryGetValue(r["kostst"].ToString().Trim(), out aktuelleMaschine) || aktuelleMaschine != mdeMaschine)
 				{
 					// Reverse lookup: the first cost centre whose machine identifier equals the
 					// machine booking. An empty key means no match.
-					string newKoststykey = string.Empty;
+					string newKostst = string.Empty;
 					foreach (KeyValuePair<string, string> koststItem in xKoststList)
 					{
-						if (koststItem.Value != mdeKostst)
+						if (koststItem.Value != mdeMaschine)
 							continue;
-						newKoststykey = koststItem.Key;
+						newKostst = koststItem.Key;
 						break;
 					}
 
-					if (string.IsNullOrEmpty(newKoststykey))
+					if (string.IsNullOrEmpty(newKostst))
 					{
 						Logmanager.LogError(
-							$"MDE-Maschine {mdeKostst} nicht in Majesty gefunden, Maschine wird nicht gesetzt.");
+							$"MDE-Maschine {mdeMaschine} nicht in Majesty gefunden, Maschine wird nicht gesetzt.");
 					}
 					else
 					{
-						// Same stamp calculation as GetCurrentTimestamp.
-						var dtDatum = DateTime.Now;
-						double OADatum = Math.Round(dtDatum.ToOADate() + 2415018.5, 0);
-						double timestamp = (double.Parse(OADatum.ToString()) * 100000);
-						OADatum = Math.Round((DateTime.Now - DateTime.Today).TotalSeconds, 0);
-						OADatum = timestamp + double.Parse(OADatum.ToString());
-						string strTimestamp = OADatum.ToString();
-						int anzahlUpdate = UpdateBetaplaKostst(newKoststykey, strTimestamp, r["betaufnr"], r["posnr"]);
+						int anzahlUpdate = UpdateBetaplaKostst(newKostst, GetCurrentTimestamp(), r["betaufnr"], r["posnr"]);
 						Logmanager.LogAccess(
 							$"Maschinenupdate von {anzahlUpdate} BETAPLA-Saetze(n)");
 					}
