@@ -73,7 +73,7 @@ namespace MajestyMDE
             Logmanager.LogAccess("1");
             var arbeitsgangZustaende = LoadArbeitsgangZustandDict();
             Logmanager.LogAccess("2");
-            var mdeFertigungAuftragDic = MdeFertigungAuftrag();
+            var mdeFertigungAuftragDic = LoadMdeFertigungAuftragDict();
             Logmanager.LogAccess("3");
             using (var arbeitsPlaneDataTable = LoadOffeneArbeitsgaengeDataTable())
             {
@@ -157,16 +157,15 @@ namespace MajestyMDE
 
                             // If the state number has no row in tab_Arbeitsgang_Zustand,
                             // Guid.Empty is written as IDBDEZustand.
-                            var arbeitsgangZustand = Guid.Empty;
-                            Guid x;
-                            if (arbeitsgangZustaende.TryGetValue(neuerBdeZustand, out x))
-                                arbeitsgangZustand = x;
+                            Guid arbeitsgangZustand;
+                            if (!arbeitsgangZustaende.TryGetValue(neuerBdeZustand, out arbeitsgangZustand))
+                                arbeitsgangZustand = Guid.Empty;
 
                             // The subquery protects operations whose state row has ZUSTAND 20. An
                             // operation without a state (IDBDEZUSTAND NULL) is updated too.
-                            var arbeitsplanbaUpdateCmd = new SqlCommand("UPDATE tab_ArbeitsplanBA SET DATUMEDIT=@datumedit,IDBDEZustand=@idbdezustand WHERE ID=@arbeitsplanbdid AND (IDBDEZUSTAND IS NULL OR IDBDEZUSTAND NOT IN (SELECT ID FROM tab_Arbeitsgang_Zustand WHERE zustand = 20))");
+                            var arbeitsplanbaUpdateCmd = new SqlCommand("UPDATE tab_ArbeitsplanBA SET DATUMEDIT=@datumedit,IDBDEZustand=@idbdezustand WHERE ID=@arbeitsplanbaid AND (IDBDEZUSTAND IS NULL OR IDBDEZUSTAND NOT IN (SELECT ID FROM tab_Arbeitsgang_Zustand WHERE zustand = 20))");
                             arbeitsplanbaUpdateCmd.Parameters.AddWithValue("@datumedit", DateTime.Now);
-                            arbeitsplanbaUpdateCmd.Parameters.AddWithValue("@arbeitsplanbdid", arbeitsplanbaId);
+                            arbeitsplanbaUpdateCmd.Parameters.AddWithValue("@arbeitsplanbaid", arbeitsplanbaId);
                             arbeitsplanbaUpdateCmd.Parameters.AddWithValue("@idbdezustand", arbeitsgangZustand);
                             _dotNetQueryManager.ExecuteCommand(arbeitsplanbaUpdateCmd);
 
@@ -177,9 +176,9 @@ namespace MajestyMDE
                         {
                             // The != guard leaves a NULL BDEGutmenge unchanged. Only the counter
                             // updates below also handle NULL.
-                            var bdeUpdateGutmenge = new SqlCommand("UPDATE tab_ArbeitsplanBA SET BDEGutmenge=@gutmenge WHERE ID=@arbeitsplanbdid AND BDEGutmenge!=@gutmenge");
+                            var bdeUpdateGutmenge = new SqlCommand("UPDATE tab_ArbeitsplanBA SET BDEGutmenge=@gutmenge WHERE ID=@arbeitsplanbaid AND BDEGutmenge!=@gutmenge");
                             bdeUpdateGutmenge.Parameters.AddWithValue("@gutmenge", mdeFertigungAuftragItem.Gutmenge);
-                            bdeUpdateGutmenge.Parameters.AddWithValue("@arbeitsplanbdid", arbeitsplanbaId);
+                            bdeUpdateGutmenge.Parameters.AddWithValue("@arbeitsplanbaid", arbeitsplanbaId);
                             _dotNetQueryManager.ExecuteCommand(bdeUpdateGutmenge);
                         }
                         if (bdeAktuelleId != Guid.Empty && Menge2Zaehlerstand)
@@ -191,11 +190,11 @@ namespace MajestyMDE
                             bdeUpdateZaehlerstand.Parameters.AddWithValue("@useredit", "Majesty-MDE-Service");
                             _dotNetQueryManager.ExecuteCommand(bdeUpdateZaehlerstand);
 
-                            var arbeitsplanbaUpdateZparameters = new SqlCommand("UPDATE tab_ArbeitsplanBA SET MDEZaehlerstand=@zaehlerstand, DATUMEDIT=@datumedit WHERE ID=@arbeitsplanbdid AND (MDEZaehlerstand!=@zaehlerstand OR MDEZaehlerstand IS NULL)");
-                            arbeitsplanbaUpdateZparameters.Parameters.AddWithValue("@zaehlerstand", mdeFertigungAuftragItem.Gutmenge);
-                            arbeitsplanbaUpdateZparameters.Parameters.AddWithValue("@arbeitsplanbdid", arbeitsplanbaId);
-                            arbeitsplanbaUpdateZparameters.Parameters.AddWithValue("@datumedit", DateTime.Now);
-                            _dotNetQueryManager.ExecuteCommand(arbeitsplanbaUpdateZparameters);
+                            var arbeitsplanbaUpdateZaehlerstand = new SqlCommand("UPDATE tab_ArbeitsplanBA SET MDEZaehlerstand=@zaehlerstand, DATUMEDIT=@datumedit WHERE ID=@arbeitsplanbaid AND (MDEZaehlerstand!=@zaehlerstand OR MDEZaehlerstand IS NULL)");
+                            arbeitsplanbaUpdateZaehlerstand.Parameters.AddWithValue("@zaehlerstand", mdeFertigungAuftragItem.Gutmenge);
+                            arbeitsplanbaUpdateZaehlerstand.Parameters.AddWithValue("@arbeitsplanbaid", arbeitsplanbaId);
+                            arbeitsplanbaUpdateZaehlerstand.Parameters.AddWithValue("@datumedit", DateTime.Now);
+                            _dotNetQueryManager.ExecuteCommand(arbeitsplanbaUpdateZaehlerstand);
                         }
                         // A missing MDE record is created before the update, so the update below
                         // always has a target row for mdeId.
@@ -252,9 +251,9 @@ namespace MajestyMDE
             {
                 query = "SELECT [Auftr Nr], [Arbg Nr], [Ist sec/St] as 'ist_sec_st' FROM [Fertigung Auftrag]";
             }
-            using (var stuekzeitenFertigungSchichtDataTable = _mdeDataManager.GetMdeDatatableByQuery(query))
+            using (var stueckzeitenDataTable = _mdeDataManager.GetMdeDatatableByQuery(query))
             {
-                foreach (DataRow foundRow in stuekzeitenFertigungSchichtDataTable.Rows)
+                foreach (DataRow foundRow in stueckzeitenDataTable.Rows)
                 {
                     var compositeKey = string.Format("{0}-{1}", foundRow["Auftr Nr"], foundRow["Arbg Nr"]);
 
@@ -263,11 +262,7 @@ namespace MajestyMDE
                     if (!double.TryParse(foundRow["ist_sec_st"].ToString(), out stueckzeit))
                         stueckzeit = 0;
 
-                    double vorhandeneStueckzeit;
-                    if (result.TryGetValue(compositeKey, out vorhandeneStueckzeit))
-                        result[compositeKey] = stueckzeit;
-                    else
-                        result.Add(compositeKey, stueckzeit);
+                    result[compositeKey] = stueckzeit;
                 }
             }
             return result;
@@ -283,8 +278,8 @@ namespace MajestyMDE
                 if (table.Rows.Count <= 0)
                     return -1;
 
-                int x;
-                return !int.TryParse(table.Rows[0]["BDE_AKTUELLERZUSTAND"].ToString(), out x) ? -1 : x;
+                int liveZustand;
+                return !int.TryParse(table.Rows[0]["BDE_AKTUELLERZUSTAND"].ToString(), out liveZustand) ? -1 : liveZustand;
             }
         }
 
@@ -401,7 +396,7 @@ namespace MajestyMDE
         /// Ruestzeit sum counts as 0. A scrap sum that cannot be parsed keeps the item's default
         /// value.
         /// </summary>
-        private Dictionary<string, MdeFertigungAuftragItem> MdeFertigungAuftrag()
+        private Dictionary<string, MdeFertigungAuftragItem> LoadMdeFertigungAuftragDict()
         {
             var istStueckzeitDic = GetIstStueckzeitenFromMde();
             using (var mdeFertigungAuftragDataTable = _mdeDataManager.GetMdeDatatableByQuery("SELECT [Auftr Nr] as 'aufnr',[Arbg Nr] as 'arbgangnr', SUM([St Gesamt Ist]) as 'sum_gesamtist', SUM([Ausschuß Gesamt]) as 'sum_gesamtausschuss', SUM([laufzeit gesamt ist]) as 'sum_laufzeit_gesamt_ist', SUM([stillstandszeit 2]) as 'sum_stillstandszeit_2' FROM [Fertigung Auftrag] GROUP BY [Auftr Nr], [Arbg Nr]"))
@@ -418,7 +413,7 @@ namespace MajestyMDE
                     
                     // Converts seconds per piece to minutes, rounded to two places. For example,
                     // 75 s gives 1.25 and 100 s gives 1.67. A missing piece time gives 0.
-                    stueckzeit = Math.Round((stueckzeit / 60), 2);
+                    stueckzeit = Math.Round(stueckzeit / 60, 2);
 
                     var mdeFertigungAuftragItem = new MdeFertigungAuftragItem
                     {
