@@ -178,10 +178,8 @@ namespace MajestyMDEService
                 MajestyDotNetConnectionSettings.DatenbankNummer = mandantenDr["NUMMER"].ToString();
 
                 string passwordKonvertieren = mandantenDr["DBPASSWORD"].ToString();
-                byte[] key1;
-                byte[] key2;
-                key1 = null;
-                key2 = null;
+                byte[] key1 = null;
+                byte[] key2 = null;
                 // Empty key columns are passed to the decryption as null rather than as empty
                 // arrays.
                 if (!string.IsNullOrEmpty(mandantenDr["KEY1"].ToString()))
@@ -274,7 +272,7 @@ namespace MajestyMDEService
             foreach (Client setting in monitorlist.Clients)
             {
                 // Written once per site, so it repeats when there are several sites.
-                Logmanager.LogAccess(string.Format("SLEEPTIME: MajestyMDEService wurde mit einer Sleeptime von {0} Sek. gestartet", Sleeptime.ToString()));
+                Logmanager.LogAccess(string.Format("SLEEPTIME: MajestyMDEService wurde mit einer Sleeptime von {0} Sek. gestartet", Sleeptime));
                 Logmanager.LogAccess("MDE-Connection: " + setting.MDEConnection);
                 Logmanager.LogAccess("VFP-Connection: " + setting.VFPConnection);
                 Logmanager.LogAccess("Majesty.Net-Server: " + setting.MajestyDotNetMandantenServer);

@@ -14,8 +14,8 @@ namespace MajestyMDE.Helper
 
         public static void LogAccess(string xLogText)
         {
-            string currrentDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            string logFileName = currrentDirectory + "\\MajestyMDEAccess.txt";
+            string currentDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            string logFileName = currentDirectory + "\\MajestyMDEAccess.txt";
             string version;
 
             #region File raus packen wenn log-txt File schon vorhanden ist und am Vortag erstellt wurde
@@ -23,8 +23,8 @@ namespace MajestyMDE.Helper
             {
                 if (File.GetCreationTime(logFileName).Date != DateTime.Now.Date)
                 {
-                    string txtFilename = currrentDirectory + "\\MajestyMDEAccess" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".txt";
-                    string zipFileName = currrentDirectory + "\\MajestyMDEAccess" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".zip";
+                    string txtFilename = currentDirectory + "\\MajestyMDEAccess" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".txt";
+                    string zipFileName = currentDirectory + "\\MajestyMDEAccess" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".zip";
 
                     File.Move(logFileName, txtFilename);
 
@@ -34,7 +34,7 @@ namespace MajestyMDE.Helper
                         zip.Save();
                     }
                     File.Delete(txtFilename);
-                    Logmanager.RemoveOldLogfiles(currrentDirectory, "MajestyMDEAccess", ".ZIP");
+                    Logmanager.RemoveOldLogfiles(currentDirectory, "MajestyMDEAccess", ".ZIP");
                 }
             }
             #endregion File raus packen wenn log-txt File schon vorhanden ist und am Vortag erstellt wurde
@@ -66,8 +66,8 @@ namespace MajestyMDE.Helper
 
         public static void LogArbgangZustand(string xLogText)
         {
-            string currrentDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            string logFileName = currrentDirectory + "\\MajestyMDEArbgangZustand.txt";
+            string currentDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            string logFileName = currentDirectory + "\\MajestyMDEArbgangZustand.txt";
             string version;
 
             #region File raus packen wenn log-txt File schon vorhanden ist und am Vortag erstellt wurde
@@ -75,8 +75,8 @@ namespace MajestyMDE.Helper
             {
                 if (File.GetCreationTime(logFileName).Date != DateTime.Now.Date)
                 {
-                    string txtFilename = currrentDirectory + "\\MajestyMDEArbgangZustand" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".txt";
-                    string zipFileName = currrentDirectory + "\\MajestyMDEArbgangZustand" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".zip";
+                    string txtFilename = currentDirectory + "\\MajestyMDEArbgangZustand" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".txt";
+                    string zipFileName = currentDirectory + "\\MajestyMDEArbgangZustand" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".zip";
 
                     File.Move(logFileName, txtFilename);
 
@@ -86,7 +86,7 @@ namespace MajestyMDE.Helper
                         zip.Save();
                     }
                     File.Delete(txtFilename);
-                    Logmanager.RemoveOldLogfiles(currrentDirectory, "MajestyMDEArbgangZustand", ".ZIP");
+                    Logmanager.RemoveOldLogfiles(currentDirectory, "MajestyMDEArbgangZustand", ".ZIP");
                 }
             }
             #endregion File raus packen wenn log-txt File schon vorhanden ist und am Vortag erstellt wurde
@@ -129,16 +129,16 @@ namespace MajestyMDE.Helper
                 version = string.Empty;
             }
 
-            string currrentDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            string logFileName = currrentDirectory + "\\MajestyMDEError.txt";
+            string currentDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            string logFileName = currentDirectory + "\\MajestyMDEError.txt";
 
             #region File umbenennen wenn log-txt File schon vorhanden ist und am Vortag erstellt wurde
             if (File.Exists(logFileName))
             {
                 if (File.GetCreationTime(logFileName).Date != DateTime.Now.Date)
                 {
-                    File.Move(logFileName, currrentDirectory + "\\MajestyMDEError" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".txt");
-                    Logmanager.RemoveOldLogfiles(currrentDirectory, "MajestyMDEError", ".TXT");
+                    File.Move(logFileName, currentDirectory + "\\MajestyMDEError" + File.GetCreationTime(logFileName).Date.ToString("dd.MM.yyyy") + ".txt");
+                    Logmanager.RemoveOldLogfiles(currentDirectory, "MajestyMDEError", ".TXT");
                 }
             }
             #endregion File umbenennen wenn log-txt File schon vorhanden ist und am Vortag erstellt wurde
