@@ -14,4 +14,4 @@ mono stubs/SqlServerStandIn/bin/Debug/net48/SqlServerStandIn.exe 14330 demo mde 
 standin=$!
 trap 'kill $standin' EXIT
 sleep 1
-mono stubs/ServiceHostStandIn/bin/Debug/net48/ServiceHostStandIn.exe 002_MajestyMDEService/bin/Debug/net48/MajestyMDEService.exe
+mono stubs/ServiceHostStandIn/bin/Debug/net48/ServiceHostStandIn.exe MajestyMDEService/bin/Debug/net48/MajestyMDEService.exe
